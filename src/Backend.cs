@@ -22,4 +22,12 @@ namespace FloraSetup
         /// </summary>
         void PointOfNoReturn();
     }
+
+    /// <summary>An error whose message is shown to the user as it is.</summary>
+    sealed class SetupException : Exception
+    {
+        public SetupException(string message) : base(message) { }
+
+        public SetupException(string message, Exception inner) : base(message, inner) { }
+    }
 }

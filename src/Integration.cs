@@ -17,7 +17,7 @@ namespace FloraSetup
             Directory.CreateDirectory(Path.GetDirectoryName(lnk));
             // The progID lookup returns null rather than throwing when Windows Script Host is not
             // registered, so that case gets its own message.
-            Type t = Type.GetTypeFromProgID("WScript.Shell");
+            Type t = ShellType();
             if (t == null)
             {
                 throw new SetupException("Windows Script Host is unavailable, so shortcuts cannot be created.");
@@ -42,10 +42,10 @@ namespace FloraSetup
                 {
                     // Both COM objects are released in finally so a failed Save does not leave the
                     // shell objects alive until finalization.
-                    Marshal.ReleaseComObject(sc);
+                    if (Marshal.IsComObject(sc)) Marshal.ReleaseComObject(sc);
                 }
 
-                Marshal.ReleaseComObject(shell);
+                if (Marshal.IsComObject(shell)) Marshal.ReleaseComObject(shell);
             }
 
             // Save can return without an error yet write nothing usable, so the file is reopened
@@ -71,7 +71,7 @@ namespace FloraSetup
 
                 // A fresh shell instance is used here because CreateShortcut only reads an
                 // existing .lnk when the file is already present.
-                dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+                dynamic shell = Activator.CreateInstance(ShellType());
                 object sc = null;
                 try
                 {
@@ -82,10 +82,10 @@ namespace FloraSetup
                 {
                     if (sc != null)
                     {
-                        Marshal.ReleaseComObject(sc);
+                        if (Marshal.IsComObject(sc)) Marshal.ReleaseComObject(sc);
                     }
 
-                    Marshal.ReleaseComObject(shell);
+                    if (Marshal.IsComObject(shell)) Marshal.ReleaseComObject(shell);
                 }
             }
             catch (Exception ex)
@@ -221,6 +221,22 @@ namespace FloraSetup
             using (RegistryKey key = Registry.CurrentUser.OpenSubKey(Env.UninstallKeyPath))
             {
                 return key != null;
+            }
+        }
+
+        /// <summary>
+        /// Windows Script Host's shell type. Where the runtime has no COM activation (Mono), a
+        /// managed WScript.Shell in an assembly named WScript stands in; null when neither exists.
+        /// </summary>
+        private static Type ShellType()
+        {
+            try
+            {
+                return Type.GetTypeFromProgID("WScript.Shell");
+            }
+            catch (NotImplementedException)
+            {
+                return Type.GetType("WScript.Shell, WScript");
             }
         }
 

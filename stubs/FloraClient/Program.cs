@@ -1,0 +1,16 @@
+// Stand-in for the Flora Client that a release ships: a managed program, so it passes the setup's
+// PE check and Mono runs it when Launch starts it. It prints its version and folder; the release
+// script sets the version when it builds it.
+using System;
+using System.Reflection;
+
+static class Program
+{
+    static void Main()
+    {
+        Assembly self = typeof(Program).Assembly;
+        Console.WriteLine("Flora Client " +
+            self.GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion +
+            " running from " + AppDomain.CurrentDomain.BaseDirectory);
+    }
+}
