@@ -2,15 +2,12 @@
 // PE check and Mono runs it when Launch starts it. It prints its version and folder; the release
 // script sets the version when it builds it.
 using System;
-using System.Reflection;
 
 static class Program
 {
     static void Main()
     {
-        Assembly self = typeof(Program).Assembly;
-        Console.WriteLine("Flora Client " +
-            self.GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion +
+        Console.WriteLine("Flora Client " + typeof(Program).Assembly.GetName().Version.ToString(3) +
             " running from " + AppDomain.CurrentDomain.BaseDirectory);
     }
 }
