@@ -215,7 +215,12 @@ namespace FloraSetup
             InstallState state;
             try
             {
-                state = await Task.Run(() => Detector.Detect());
+                state = await Task.Run(() =>
+                {
+                    // As in RefreshState, the release info is read here, off the UI thread.
+                    ReleaseInfo unused = ReleaseInfo.Current;
+                    return Detector.Detect();
+                });
             }
             catch (Exception ex)
             {
@@ -556,7 +561,7 @@ namespace FloraSetup
                 Log.Error(title + " failed", ex);
                 if (closeWhenIdle) { Close(); return; }
                 ShowError(uninstall ? "Uninstall failed" :
-                    (title.StartsWith("Update") ? "Update failed" : "Installation failed"),
+                    (title.StartsWith("Updating") ? "Update failed" : "Installation failed"),
                     ex is SetupException ? ex.Message : "Unexpected error: " + ex.Message,
                     retryAction);
             }
@@ -612,9 +617,10 @@ namespace FloraSetup
             // Called from the worker thread. Updates are throttled to one per 40 ms, but a final
             // value of 1 or an indeterminate value below 0 always goes through.
             long now = Environment.TickCount;
-            // TickCount is a signed int that wraps after about 24.9 days; the difference is taken
-            // as a long, so a wrap only lets one extra update through.
-            if (now - lastProgressTick < 40 && fraction < 1 && fraction >= 0) return;
+            // TickCount is a signed int that is negative after about 24.9 days and wraps after
+            // about 49.7; the difference is taken as an unsigned 32-bit value, so a negative start
+            // and a wrap both count as time gone by.
+            if (unchecked((uint)(now - lastProgressTick)) < 40 && fraction < 1 && fraction >= 0) return;
             lastProgressTick = now;
             try
             {

@@ -114,9 +114,10 @@ namespace FloraSetup
             Controls.Add(header);
 
             // Enter triggers Cancel, not Uninstall, so a stray keypress cannot start removal or
-            // delete data.
+            // delete data. Cancel also takes the focus, since Enter presses a focused button.
             AcceptButton = cancel;
             CancelButton = cancel;
+            ActiveControl = cancel;
 
             ResumeLayout(false);
             // Called after ResumeLayout so every control, including the data-removal controls, is
