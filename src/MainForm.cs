@@ -217,8 +217,9 @@ namespace FloraSetup
             {
                 state = await Task.Run(() =>
                 {
-                    // As in RefreshState, the release info is read here, off the UI thread.
-                    ReleaseInfo unused = ReleaseInfo.Current;
+                    // As in RefreshState, the release info is read here, off the UI thread; the
+                    // uninstall confirmation does not use it, so it does not wait for it.
+                    if (opts.Mode != RunMode.Uninstall) { ReleaseInfo unused = ReleaseInfo.Current; }
                     return Detector.Detect();
                 });
             }
