@@ -200,14 +200,14 @@ namespace FloraSetup
                 {
                     // The existence check avoids an exception from DeleteSubKeyTree; passing false
                     // also makes an already-missing key a no-op.
-                    if (parent != null && parent.OpenSubKey(Env.RegKeyName) != null)
+                    if (parent != null && RegistryEntryExists())
                     {
                         parent.DeleteSubKeyTree(Env.RegKeyName, false);
                     }
                 }
 
                 // Success means the key is really gone, not just that no exception was raised.
-                return Registry.CurrentUser.OpenSubKey(Env.UninstallKeyPath) == null;
+                return !RegistryEntryExists();
             }
             catch (Exception ex)
             {

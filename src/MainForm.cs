@@ -545,6 +545,9 @@ namespace FloraSetup
                 // Cleared before done runs, so a retry or follow-up started from done is not
                 // rejected by the busy check.
                 busy = false;
+                // A close asked for after the work could no longer be cancelled is carried out
+                // once it has ended.
+                if (closeWhenIdle) { Close(); return; }
                 done(result);
             }
             catch (OperationCanceledException)

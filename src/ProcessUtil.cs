@@ -71,6 +71,7 @@ namespace FloraSetup
                 "Flora Client must be closed to continue.\n\n"
                 + "Close it now? Any unsaved launcher state will be lost. A game that is already running is not affected."))
             {
+                foreach (Process p in running) p.Dispose();
                 throw new SetupException("Flora Client is still running. Close it manually and try again.");
             }
 
@@ -118,6 +119,7 @@ namespace FloraSetup
             List<Process> still = FindRunning();
             if (still.Count > 0)
             {
+                foreach (Process p in still) p.Dispose();
                 throw new SetupException("Flora Client could not be closed. Close it manually and try again.");
             }
         }
@@ -133,7 +135,7 @@ namespace FloraSetup
             // Shell execute starts the client as its own process, not tied to setup's console or
             // handles.
             info.UseShellExecute = true;
-            Process.Start(info);
+            using (Process.Start(info)) { }
         }
     }
 }

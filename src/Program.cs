@@ -160,6 +160,10 @@ namespace FloraSetup
             Directory.CreateDirectory(dir);
             string copy = Path.Combine(dir, "FloraSetup.exe");
             File.Copy(Env.SelfPath, copy, true);
+            // A release.json beside the original is taken along, since the copy reads it from its
+            // own folder.
+            string release = Path.Combine(Path.GetDirectoryName(Env.SelfPath) ?? "", "release.json");
+            if (File.Exists(release)) File.Copy(release, Path.Combine(dir, "release.json"), true);
 
             // Arguments containing spaces are requoted; quotes already inside an argument are not
             // escaped.

@@ -259,32 +259,38 @@ namespace FloraSetup
         {
             if (File.Exists(Env.ManifestPath))
                 BackupMove("install.json", backup, undo);
-            m.Save(Env.ManifestPath);
+            // Registered before writing, so a partly written manifest is removed before the backup
+            // is moved back.
             undo.Add(() => File.Delete(Env.ManifestPath));
+            m.Save(Env.ManifestPath);
         }
 
         /// <summary>
         /// The returned undo removes only shortcuts that did not exist before, and restores the
-        /// previous registration (version and total size) instead of deleting it on an update.
+        /// previous registration (version and total size) instead of deleting it on an update;
+        /// any other registration that this run wrote, even over one left by a damaged install,
+        /// is removed.
         /// </summary>
         private Action RegisterIntegration(Manifest m, List<FileEntry> files, InstallState before)
         {
             bool hadDesktop = File.Exists(Env.DesktopShortcut);
             bool hadMenu = File.Exists(Env.StartMenuShortcut);
             bool hadReg = Integration.RegistryEntryExists();
+            bool registering = false;
             Action undo = () =>
             {
                 if (!hadDesktop) TryDelete(Env.DesktopShortcut);
                 if (!hadMenu) TryDelete(Env.StartMenuShortcut);
                 if (before.Kind == InstallKind.Installed && before.Manifest != null && hadReg)
                     Integration.Register(before.Manifest.Version, before.Manifest.Files.Sum(f => f.Size));
-                else if (!hadReg)
+                else if (!hadReg || registering)
                     Integration.Unregister();
             };
             try
             {
                 Integration.CreateShortcut(Env.DesktopShortcut, Env.ExePath, Env.AppDir, Env.ExePath, "Flora Client");
                 Integration.CreateShortcut(Env.StartMenuShortcut, Env.ExePath, Env.AppDir, Env.ExePath, "Flora Client");
+                registering = true;
                 Integration.Register(m.Version, files.Sum(f => f.Size));
             }
             catch
