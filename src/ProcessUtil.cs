@@ -63,8 +63,7 @@ namespace FloraSetup
                 return;
             }
 
-            string count = running.Count.ToString();
-            Log.Info("Flora Client is running (" + count + " process(es)).");
+            Log.Info("Flora Client is running (" + running.Count + " process(es)).");
 
             // With force set, the user is not asked, which suits unattended runs.
             if (!force && !ui.Confirm("Flora Client is running",
@@ -105,7 +104,7 @@ namespace FloraSetup
                 }
                 catch (Exception ex)
                 {
-                    Log.Error("Could not end process " + p.Id.ToString(), ex);
+                    Log.Error("Could not end process " + p.Id, ex);
                 }
             }
 
