@@ -287,7 +287,7 @@ namespace FloraSetup
 
                 case InstallKind.Installed:
                     bool current = string.Equals(s.InstalledVersion, rel.Version, StringComparison.OrdinalIgnoreCase);
-                    string note = current ? "" : "";
+                    string note = "";
                     if (s.Issues.Count > 0)
                         note += "\n\nNeeds attention (Update repairs this):\n  • " + string.Join("\n  • ", s.Issues);
                     Page("Flora Client is installed",
@@ -489,8 +489,7 @@ namespace FloraSetup
 
         private async Task ConfirmAndUninstall(InstallState s)
         {
-            bool hasData = s.HasUserData;
-            using (UninstallDialog dlg = new UninstallDialog(hasData, appIcon))
+            using (UninstallDialog dlg = new UninstallDialog(s.HasUserData, appIcon))
             {
                 if (dlg.ShowDialog(this) != DialogResult.OK)
                 {
@@ -635,7 +634,7 @@ namespace FloraSetup
                 {
                     step.Text = stepText;
                     progress.SetValue(fraction);
-                    percent.Text = fraction >= 0 ? ((int)Math.Round(fraction * 100)).ToString() + "%" : "";
+                    percent.Text = fraction >= 0 ? (int)Math.Round(fraction * 100) + "%" : "";
                 }));
             }
             catch (InvalidOperationException) { }
