@@ -36,7 +36,7 @@ namespace FloraSetup
             ok.Text = "Uninstall";
             ok.Style = BtnStyle.Danger;
             ok.Size = new Size(140, 44);
-            ok.Location = new Point(ClientSize.Width - 140 - 28, 20);
+            ok.Location = new Point(ClientSize.Width - ok.Width - 28, 20);
             ok.DialogResult = DialogResult.OK;
 
             cancel = new FlatBtn
@@ -47,7 +47,7 @@ namespace FloraSetup
                 DialogResult = DialogResult.Cancel
             };
 
-            strip.Controls.AddRange(new System.Windows.Forms.Control[] { ok, cancel });
+            strip.Controls.AddRange(new Control[] { ok, cancel });
             // Keeps the button's right margin equal to Cancel's left margin, 28 px at 96 DPI.
             strip.Resize += delegate { ok.Left = strip.ClientSize.Width - ok.Width - cancel.Left; };
 
@@ -66,7 +66,7 @@ namespace FloraSetup
 
             body.Controls.Add(Box(hasUserData
                 ? "Your data is kept:\r\n" +
-                  "  • Accounts, instances, worlds, mods and settings in " + Env.Root + ""
+                  "  • Accounts, instances, worlds, mods and settings in " + Env.Root
                 : "No Flora Client data was found next to the application."));
 
             removeData.Text = "Also permanently delete my Flora Client data";
