@@ -87,8 +87,7 @@ namespace FloraSetup
                 ui.Progress("Creating shortcuts", 0.93);
                 // Integration has its own undo that already ran if registration failed part way;
                 // it is added to the list only on success.
-                var undoIntegration = RegisterIntegration(manifest, files, before);
-                undo.Add(undoIntegration);
+                undo.Add(RegisterIntegration(manifest, files, before));
 
                 // 6) Verify before declaring success.
                 ui.Progress("Verifying installation", 0.98);
@@ -413,8 +412,7 @@ namespace FloraSetup
             if (removeUserData)
             {
                 ui.Progress("Removing your Flora Client data", 0.75);
-                var gone = FsUtil.DeleteTree(Env.Root, null, true);
-                leftover.AddRange(gone);
+                leftover.AddRange(FsUtil.DeleteTree(Env.Root, null, true));
             }
             else
             {
