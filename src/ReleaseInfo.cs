@@ -69,7 +69,7 @@ namespace FloraSetup
             // Runs first so that a valid release.json still overrides whatever the API returned.
             FromApi(r);
 
-            // A release.json beside this script takes priority over API and built-in.
+            // A release.json beside the installer takes priority over API and built-in.
             try
             {
                 var path = Path.Combine(Path.GetDirectoryName(Env.SelfPath) ?? "", "release.json");
@@ -170,7 +170,7 @@ namespace FloraSetup
             request.Accept = "application/json";
             // Uses the system proxy so machines behind a corporate proxy can still reach the API.
             request.Proxy = System.Net.WebRequest.GetSystemWebProxy();
-            using (var r = (System.Net.HttpWebResponse)request.GetResponse())
+            using (var r = request.GetResponse())
             using (var sr = new StreamReader(r.GetResponseStream(), System.Text.Encoding.UTF8))
                 return sr.ReadToEnd();
         }
@@ -180,7 +180,7 @@ namespace FloraSetup
             object v;
             // Missing keys, non-strings and blank strings all yield null, so callers need only one
             // check.
-            return d.TryGetValue(key, out v) && v is string && ((string)v).Trim().Length > 0 ? ((string)v).Trim() : null;
+            return d.TryGetValue(key, out v) && v is string s && s.Trim().Length > 0 ? s.Trim() : null;
         }
 
         /// <summary>What a complete, correct install must contain.</summary>
