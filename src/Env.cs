@@ -58,6 +58,11 @@ namespace FloraSetup
         public static readonly string SelfPath = Path.GetFullPath(Assembly.GetExecutingAssembly().Location);
 
         /// <summary>
+        /// The release override that ReleaseInfo reads, beside the running FloraSetup.exe.
+        /// </summary>
+        public static readonly string ReleaseFile = Path.Combine(Path.GetDirectoryName(SelfPath) ?? "", "release.json");
+
+        /// <summary>
         /// Throws unless the path is a full path strictly inside LocalApplicationData, so a
         /// recursive delete can never reach a drive root, the profile or LocalAppData itself.
         /// </summary>

@@ -162,8 +162,7 @@ namespace FloraSetup
             File.Copy(Env.SelfPath, copy, true);
             // A release.json beside the original is taken along, since the copy reads it from its
             // own folder.
-            string release = Path.Combine(Path.GetDirectoryName(Env.SelfPath) ?? "", "release.json");
-            if (File.Exists(release)) File.Copy(release, Path.Combine(dir, "release.json"), true);
+            if (File.Exists(Env.ReleaseFile)) File.Copy(Env.ReleaseFile, Path.Combine(dir, "release.json"), true);
 
             // Arguments containing spaces are requoted; quotes already inside an argument are not
             // escaped.

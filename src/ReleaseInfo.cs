@@ -72,7 +72,7 @@ namespace FloraSetup
             // A release.json beside the installer takes priority over API and built-in.
             try
             {
-                var path = Path.Combine(Path.GetDirectoryName(Env.SelfPath) ?? "", "release.json");
+                var path = Env.ReleaseFile;
                 if (File.Exists(path))
                 {
                     var d = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(

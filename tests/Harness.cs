@@ -182,7 +182,7 @@ namespace FloraSetup.Tests
             Server.Instance.Files[name] = archive;
             string json = "{ \"version\": \"" + version + "\", \"url\": \"" + Server.Instance.Url.TrimEnd('/') + name +
                           "\", \"sha256\": \"" + (sha256 ?? Sha(archive)) + "\" }";
-            File.WriteAllText(Path.Combine(Path.GetDirectoryName(Env.SelfPath), "release.json"), json);
+            File.WriteAllText(Env.ReleaseFile, json);
             typeof(ReleaseInfo).GetField("cached", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             return Server.Instance.Url.TrimEnd('/') + name;
         }
